@@ -215,7 +215,7 @@ namespace Setup {
                 if (!HasRequiredFiles()) {
                     return ModState.Invalid;
                 }
-                return (await Task.Run(() => modInstaller.펽())) ? ModState.Installed : ModState.NotInstalled;
+                return (await Task.Run(() => modInstaller.펽())) ? ModState.Installed : ModState.Uninstalled;
             }
 
             public async Task<bool> InstallAsync () {
@@ -266,11 +266,12 @@ namespace Setup {
 
 
         public enum ModState {
-            NotInstalled = 0,
+            Uninstalled = 0,
             Invalid = 1,
             Installed = 2,
             Installing = 3,
             Uninstalling = 4,
+            LegacyInstalled = 5,
         }
 
         public enum AddResult {

@@ -22,7 +22,7 @@ namespace Setup
     {
         /// <summary>
         /// Created on construction, so the grid binding to ModManager.AllGamePaths has a target
-        /// before LoadAsync fills it in the Initialized handler.
+        /// before LoadGamePathsAsync fills it in the Initialized handler.
         /// </summary>
         public GameModManager ModManager { get; set; } = new GameModManager();
 
@@ -93,18 +93,18 @@ namespace Setup
 
             switch (result)
             {
-                case GameModManager.AddGamePathResult.InvalidPath:
+                case GameModManager.AddResult.NotSupported:
+                case GameModManager.AddResult.FileNotFound:
+                case GameModManager.AddResult.Blocked:
                     MessageBox.Show(this, "올바른 게임 실행 파일이 아닙니다!", "게임 추가", MessageBoxButton.OK, MessageBoxImage.Error);
                     break;
-                case GameModManager.AddGamePathResult.AlreadyAdded:
+                case GameModManager.AddResult.AlreadyAdded:
                     MessageBox.Show(this, "이미 추가된 게임 경로입니다.", "게임 추가", MessageBoxButton.OK, MessageBoxImage.Information);
                     break;
-                case GameModManager.AddGamePathResult.Added:
-                case GameModManager.AddGamePathResult.Updated:
-                case GameModManager.AddGamePathResult.Unchanged:
+                case GameModManager.AddResult.Added:
                     break;
                 default:
-                    // Guards against a result value added to AddGamePathResult without a case
+                    // Guards against a result value added to AddResult without a case
                     // here.
                     throw new ArgumentOutOfRangeException();
             }
@@ -140,7 +140,7 @@ namespace Setup
             await Task.Run(() => startupTask.RunAsync());
 
             // Continues on the UI thread, so the grid refresh below is safe to call.
-            await ModManager.LoadAsync();
+            await ModManager.LoadGamePathsAsync();
 
             // Items.Refresh forces the grid to re-read the collection after loading.
             GamePathGrid.Items.Refresh();
@@ -172,7 +172,7 @@ namespace Setup
                     MessageBoxResult.Yes)
                     return;
 
-                GameModManager.KillGames();
+                GameModManager.KillGameProcesses();
             }
 
             // Tag holds the row's Id as a boxed int; the cast throws if it holds anything else.
@@ -206,7 +206,7 @@ namespace Setup
                     MessageBoxResult.Yes)
                     return;
 
-                GameModManager.KillGames();
+                GameModManager.KillGameProcesses();
             }
 
             var gamePath = ModManager.AllGamePaths.FirstOrDefault(gp => gp.Id == (int)button.Tag);
