@@ -247,6 +247,7 @@ namespace Setup
                 GameModManager.ModState.LegacyInstalled => "Reinstall",
                 GameModManager.ModState.Installing => "Install",
                 GameModManager.ModState.Uninstalling => "Reinstall",
+                GameModManager.ModState.Invalid => "Install",
                 _ => throw new ArgumentOutOfRangeException()
             };
 
@@ -286,6 +287,7 @@ namespace Setup
                 GameModManager.ModState.LegacyInstalled => "Reinstall",
                 GameModManager.ModState.Installing => "Install",
                 GameModManager.ModState.Uninstalling => "Reinstall",
+                GameModManager.ModState.Invalid => "Install",
                 _ => throw new ArgumentOutOfRangeException()
             };
 
@@ -304,7 +306,7 @@ namespace Setup
     }
 
     /// <summary>
-    /// Enables the install button only in Installed and LegacyInstalled.
+    /// Enables the install button only in Uninstalled, Installed and LegacyInstalled.
     /// </summary>
     [ValueConversion(typeof(GameModManager.ModState), typeof(bool))]
     public class InstallButtonEnableConverter : MarkupExtension, IValueConverter
@@ -321,11 +323,12 @@ namespace Setup
 
             var r = type switch
             {
-                GameModManager.ModState.Uninstalled => false,
+                GameModManager.ModState.Uninstalled => true,
                 GameModManager.ModState.Installed => true,
                 GameModManager.ModState.LegacyInstalled => true,
                 GameModManager.ModState.Installing => false,
                 GameModManager.ModState.Uninstalling => false,
+                GameModManager.ModState.Invalid => false,
                 _ => throw new ArgumentOutOfRangeException()
             };
 
@@ -344,8 +347,8 @@ namespace Setup
     }
 
     /// <summary>
-    /// Enables the remove button only in Uninstalled and LegacyInstalled; both buttons are off
-    /// while Installing or Uninstalling.
+    /// Enables the remove button only in Installed and LegacyInstalled; both buttons are off
+    /// while Installing or Uninstalling, and for an Invalid folder.
     /// </summary>
     [ValueConversion(typeof(GameModManager.ModState), typeof(bool))]
     public class UninstallButtonEnableConverter : MarkupExtension, IValueConverter
@@ -361,11 +364,12 @@ namespace Setup
 
             var r = type switch
             {
-                GameModManager.ModState.Uninstalled => true,
-                GameModManager.ModState.Installed => false,
+                GameModManager.ModState.Uninstalled => false,
+                GameModManager.ModState.Installed => true,
                 GameModManager.ModState.LegacyInstalled => true,
                 GameModManager.ModState.Installing => false,
                 GameModManager.ModState.Uninstalling => false,
+                GameModManager.ModState.Invalid => false,
                 _ => throw new ArgumentOutOfRangeException()
             };
 
@@ -405,6 +409,7 @@ namespace Setup
                 GameModManager.ModState.LegacyInstalled => "이전 버전 탑재됨",
                 GameModManager.ModState.Installing => "모드 적용중",
                 GameModManager.ModState.Uninstalling => "모드 제거중",
+                GameModManager.ModState.Invalid => "올바르지 않은 경로",
                 _ => throw new ArgumentOutOfRangeException()
             };
 
@@ -445,6 +450,7 @@ namespace Setup
                 GameModManager.ModState.LegacyInstalled => new SolidColorBrush(Colors.Brown),
                 GameModManager.ModState.Installing => new SolidColorBrush(Colors.DodgerBlue),
                 GameModManager.ModState.Uninstalling => new SolidColorBrush(Colors.DodgerBlue),
+                GameModManager.ModState.Invalid => new SolidColorBrush(Colors.IndianRed),
                 _ => throw new ArgumentOutOfRangeException()
             };
 
