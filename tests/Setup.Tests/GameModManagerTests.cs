@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using Setup;
 using Setup.Converters;
 using Xunit;
 using static Setup.GameModManager;
@@ -123,13 +122,20 @@ namespace Setup.Tests
             Assert.Equal(ModState.Invalid, manager.AllGamePaths[0].State);
         }
 
-        private async Task<GamePath> InstalledGame(bool withOwnFile = true)
+        /// <summary>Adds a game folder whose own file, if any, stands where the mod's file goes.</summary>
+        private async Task<GamePath> AddedGame(bool withOwnFile = true)
         {
             var manager = new GameModManager();
             await manager.AddGamePathAsync(MakeGame("game"), false);
             var gamePath = manager.AllGamePaths[0];
             if (withOwnFile)
                 File.WriteAllText(Path.Combine(gamePath.Path, ModFile), "game's own");
+            return gamePath;
+        }
+
+        private async Task<GamePath> InstalledGame(bool withOwnFile = true)
+        {
+            var gamePath = await AddedGame(withOwnFile);
             Assert.True(await gamePath.InstallAsync());
             return gamePath;
         }
@@ -137,12 +143,9 @@ namespace Setup.Tests
         [Fact]
         public async Task InstallsTheModKeepingTheGameFileAsBackup()
         {
-            var manager = new GameModManager();
-            await manager.AddGamePathAsync(MakeGame("game"), false);
-            var gamePath = manager.AllGamePaths[0];
+            var gamePath = await AddedGame();
             var folder = gamePath.Path;
             var target = Path.Combine(folder, ModFile);
-            File.WriteAllText(target, "game's own");
             var seen = new List<string>();
             gamePath.PropertyChanged += (sender, e) => seen.Add(gamePath.Path);
 
@@ -158,11 +161,8 @@ namespace Setup.Tests
         [Fact]
         public async Task AFailedInstallReportsFalse()
         {
-            var manager = new GameModManager();
-            await manager.AddGamePathAsync(MakeGame("game"), false);
-            var gamePath = manager.AllGamePaths[0];
+            var gamePath = await AddedGame();
             var target = Path.Combine(gamePath.Path, ModFile);
-            File.WriteAllText(target, "game's own");
 
             // A file held open by a running game cannot be replaced.
             using (new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read))
