@@ -85,7 +85,7 @@ namespace Setup {
             // Duplicates are judged by folder only, with a case-sensitive compare, so a second
             // supported executable in the same folder is refused.
             if (AllGamePaths.FirstOrDefault(delegate(GamePath i) {
-                return i.Path.Equals(Path.GetDirectoryName(path));
+                return i.GetDirectory().Equals(Path.GetDirectoryName(path));
             }) != null) {
                 return AddResult.AlreadyAdded;
             }
@@ -104,7 +104,7 @@ namespace Setup {
             // Each line holds a full executable path, the same form the loader reads back through
             // ReadAllLines.
             string contents = string.Join(a.n.퍪(), AllGamePaths.Select(delegate(GamePath x) {
-                return Path.Combine(x.Path, x.GetExecutableName());
+                return Path.Combine(x.GetDirectory(), x.GetExecutableName());
             }).ToArray());
             File.WriteAllText(a.n.퍣(), contents);
         }
@@ -152,6 +152,7 @@ namespace Setup {
             private global::펽.퍯 modInstaller;
             private string dataDirectory;
             private string executableName;
+            private string directory;
 
             public int Id {
                 get {
@@ -190,6 +191,7 @@ namespace Setup {
                 if (Path == null) {
                     throw new ArgumentNullException(a.n.퍙());
                 }
+                directory = Path;
                 modInstaller = new global::펽.퍯(Path);
                 dataDirectory = System.IO.Path.Combine(Path, a.n.펾());
                 executableName = System.IO.Path.GetFileName(executablePath);
@@ -197,6 +199,13 @@ namespace Setup {
 
             public string GetExecutableName () {
                 return executableName;
+            }
+
+            /// <summary>
+            /// The real folder, which Path stops holding while an install shows its progress there.
+            /// </summary>
+            public string GetDirectory () {
+                return directory;
             }
 
             private bool HasRequiredFiles () {
