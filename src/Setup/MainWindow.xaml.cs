@@ -34,6 +34,9 @@ namespace Setup
         internal static extern uint PrivateExtractIcons(string lpszFile, int nIconIndex, int cxIcon, int cyIcon,
             IntPtr[] phicon, IntPtr[] piconid, uint nIcons, uint flags);
 
+        [DllImport("User32.dll")]
+        internal static extern bool DestroyIcon(IntPtr hIcon);
+
         public BitmapSource LogoImageIcon { get; set; }
         public BitmapSource LogoImageQrCode { get; set; }
 
@@ -58,6 +61,8 @@ namespace Setup
                 if (hIcon[0] != IntPtr.Zero)
                 {
                     LogoImageIcon = Imaging.CreateBitmapSourceFromHIcon(hIcon[0], Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    // The bitmap holds a copy of the pixels, so the handle is released here.
+                    DestroyIcon(hIcon[0]);
                 }
             }
 
@@ -182,7 +187,7 @@ namespace Setup
 
             // State is set before the await so the bound buttons, status text and colour update
             // from this value while the install runs.
-            gamePath.State = GameModManager.ModState.Uninstalled;
+            gamePath.State = GameModManager.ModState.Installing;
             var result = await gamePath.InstallAsync();
 
             // A false result gives one generic message; State is whatever InstallAsync left it as.
@@ -212,7 +217,7 @@ namespace Setup
             var gamePath = ModManager.AllGamePaths.FirstOrDefault(gp => gp.Id == (int)button.Tag);
             if (gamePath == null) return;
 
-            gamePath.State = GameModManager.ModState.Installed;
+            gamePath.State = GameModManager.ModState.Uninstalling;
             // IsChecked is a nullable bool, so an indeterminate box counts as unchecked.
             var result = await gamePath.UninstallAsync(CheckBackupFile.IsChecked == true);
 
