@@ -2,12 +2,9 @@ namespace Setup {
     using System;
     using System.IO;
     using System.Linq;
-    using System.Windows;
-    using System.Media;
     using System.Diagnostics;
     using System.Threading.Tasks;
     using System.ComponentModel;
-    using System.Windows.Markup;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using Microsoft.Win32;
@@ -20,7 +17,6 @@ namespace Setup {
 
         public GameModManager () {
             AllGamePaths = new ObservableCollection<GamePath>();
-            return ;
         }
 
         /// <summary>
@@ -29,11 +25,11 @@ namespace Setup {
         /// decides its entry.
         /// </summary>
         public async Task LoadGamePathsAsync () {
-            string[] array;
+            string[] lines;
             #region GamePathFile
-            if (File.Exists(a.n.퍣())) array = File.ReadAllLines(a.n.퍣());
-            else array = new string[] { };
-            foreach (string line in array)
+            if (File.Exists(a.n.퍣())) lines = File.ReadAllLines(a.n.퍣());
+            else lines = new string[] { };
+            foreach (string line in lines)
                 await AddGamePathAsync(line, false);
             #endregion
 
@@ -42,8 +38,8 @@ namespace Setup {
                 if (installKey != null) {
                     // A missing value becomes an empty string, and if no executable is found the
                     // null path is refused by the name check.
-                    string str = FindExecutable(Convert.ToString(installKey.GetValue(a.n.퍧())));
-                    await AddGamePathAsync(str, false);
+                    string executablePath = FindExecutable(Convert.ToString(installKey.GetValue(a.n.퍧())));
+                    await AddGamePathAsync(executablePath, false);
                 }
 
                 #region RecentlyPlayData
@@ -76,7 +72,7 @@ namespace Setup {
             if (!IsSupportedExecutable(path)) {
                 return AddResult.NotSupported;
             }
-            if (global::펽.펋.펽(path)) {
+            if (펽.펋.펽(path)) {
                 return AddResult.Blocked;
             }
             if (!File.Exists(path)) {
@@ -84,8 +80,8 @@ namespace Setup {
             }
             // Duplicates are judged by folder only, with a case-sensitive compare, so a second
             // supported executable in the same folder is refused.
-            if (AllGamePaths.FirstOrDefault(delegate(GamePath i) {
-                return i.GetDirectory().Equals(Path.GetDirectoryName(path));
+            if (AllGamePaths.FirstOrDefault(delegate(GamePath existing) {
+                return existing.GetDirectory().Equals(Path.GetDirectoryName(path));
             }) != null) {
                 return AddResult.AlreadyAdded;
             }
@@ -103,8 +99,8 @@ namespace Setup {
         private void SaveGamePaths () {
             // Each line holds a full executable path, the same form the loader reads back through
             // ReadAllLines.
-            string contents = string.Join(a.n.퍪(), AllGamePaths.Select(delegate(GamePath x) {
-                return Path.Combine(x.GetDirectory(), x.GetExecutableName());
+            string contents = string.Join(a.n.퍪(), AllGamePaths.Select(delegate(GamePath gamePath) {
+                return Path.Combine(gamePath.GetDirectory(), gamePath.GetExecutableName());
             }).ToArray());
             File.WriteAllText(a.n.퍣(), contents);
         }
@@ -149,7 +145,7 @@ namespace Setup {
             private int id;
             private string path;
             private ModState state;
-            private global::펽.퍯 modInstaller;
+            private 펽.퍯 modInstaller;
             private string dataDirectory;
             private string executableName;
             private string directory;
@@ -192,7 +188,7 @@ namespace Setup {
                     throw new ArgumentNullException(a.n.퍙());
                 }
                 directory = Path;
-                modInstaller = new global::펽.퍯(Path);
+                modInstaller = new 펽.퍯(Path);
                 dataDirectory = System.IO.Path.Combine(Path, a.n.펾());
                 executableName = System.IO.Path.GetFileName(executablePath);
             }
@@ -240,12 +236,12 @@ namespace Setup {
                 return result;
             }
 
-            public async Task<bool> UninstallAsync (bool option) {
+            public async Task<bool> UninstallAsync (bool restoreBackup) {
                 State = ModState.Uninstalling;
 
                 // This call runs on the calling thread, unlike install, so the caller stays
                 // blocked until it returns.
-                bool result = modInstaller.펽(option);
+                bool result = modInstaller.펽(restoreBackup);
 
                 State = await GetStateAsync();
                 return result;
