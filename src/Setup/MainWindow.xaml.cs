@@ -243,9 +243,9 @@ namespace Setup
             if (targetType != typeof(string) && targetType != typeof(object))
                 throw new InvalidOperationException("The target must be a String.");
 
-            var type = (GameModManager.ModState)value;
+            var state = (GameModManager.ModState)value;
 
-            var r = type switch
+            return state switch
             {
                 GameModManager.ModState.Uninstalled => "Install",
                 GameModManager.ModState.Installed => "Install",
@@ -255,8 +255,6 @@ namespace Setup
                 GameModManager.ModState.Invalid => "Install",
                 _ => throw new ArgumentOutOfRangeException()
             };
-
-            return r;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -283,9 +281,9 @@ namespace Setup
             if (targetType != typeof(string) && targetType != typeof(object))
                 throw new InvalidOperationException("The target must be a String.");
 
-            var type = (GameModManager.ModState)value;
+            var state = (GameModManager.ModState)value;
 
-            var r = type switch
+            return state switch
             {
                 GameModManager.ModState.Uninstalled => "Install",
                 GameModManager.ModState.Installed => "Install",
@@ -295,8 +293,6 @@ namespace Setup
                 GameModManager.ModState.Invalid => "Install",
                 _ => throw new ArgumentOutOfRangeException()
             };
-
-            return r;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -324,9 +320,9 @@ namespace Setup
             if (targetType != typeof(bool))
                 throw new InvalidOperationException("The target must be a Boolean.");
 
-            var type = (GameModManager.ModState)value;
+            var state = (GameModManager.ModState)value;
 
-            var r = type switch
+            return state switch
             {
                 GameModManager.ModState.Uninstalled => true,
                 GameModManager.ModState.Installed => true,
@@ -336,8 +332,6 @@ namespace Setup
                 GameModManager.ModState.Invalid => false,
                 _ => throw new ArgumentOutOfRangeException()
             };
-
-            return r;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -365,9 +359,9 @@ namespace Setup
             if (targetType != typeof(bool))
                 throw new InvalidOperationException("The target must be a Boolean.");
 
-            var type = (GameModManager.ModState)value;
+            var state = (GameModManager.ModState)value;
 
-            var r = type switch
+            return state switch
             {
                 GameModManager.ModState.Uninstalled => false,
                 GameModManager.ModState.Installed => true,
@@ -377,8 +371,6 @@ namespace Setup
                 GameModManager.ModState.Invalid => false,
                 _ => throw new ArgumentOutOfRangeException()
             };
-
-            return r;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -405,9 +397,9 @@ namespace Setup
             if (targetType != typeof(string))
                 throw new InvalidOperationException("The target must be a String.");
 
-            var type = (GameModManager.ModState)value;
+            var state = (GameModManager.ModState)value;
 
-            var r = type switch
+            return state switch
             {
                 GameModManager.ModState.Uninstalled => "모드 미탑재",
                 GameModManager.ModState.Installed => "모드 적용됨",
@@ -417,8 +409,6 @@ namespace Setup
                 GameModManager.ModState.Invalid => "올바르지 않은 경로",
                 _ => throw new ArgumentOutOfRangeException()
             };
-
-            return r;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -446,9 +436,9 @@ namespace Setup
             if (targetType != typeof(Brush))
                 throw new InvalidOperationException("The target must be a Color.");
 
-            var type = (GameModManager.ModState)value;
+            var state = (GameModManager.ModState)value;
 
-            var r = type switch
+            return state switch
             {
                 GameModManager.ModState.Uninstalled => new SolidColorBrush(Colors.MediumSeaGreen),
                 GameModManager.ModState.Installed => new SolidColorBrush(Colors.SlateGray),
@@ -458,8 +448,6 @@ namespace Setup
                 GameModManager.ModState.Invalid => new SolidColorBrush(Colors.IndianRed),
                 _ => throw new ArgumentOutOfRangeException()
             };
-
-            return r;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -506,8 +494,7 @@ namespace Setup
         {
             // Passes the absolute URI to Process.Start, which on .NET Framework runs it through
             // the shell by default.
-            var ps = new ProcessStartInfo(e.Uri.AbsoluteUri);
-            Process.Start(ps);
+            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
             // Marked handled so WPF does not also try to navigate to the link.
             e.Handled = true;
         }
