@@ -227,10 +227,9 @@ namespace Setup {
                 State = ModState.Installing;
 
                 // During install the Path property is overwritten with progress text for display,
-                // so the real folder is saved here and put back afterwards.
-                string savedPath = Path;
+                // so the real folder is put back afterwards.
                 bool result = await Task.Run(() => RunInstall());
-                Path = savedPath;
+                Path = GetDirectory();
 
                 State = await GetStateAsync();
                 return result;
